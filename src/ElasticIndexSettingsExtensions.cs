@@ -27,7 +27,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
             // The shard count can only be set when an index is created, so these settings apply to
             // new indexes only.
             return new IndexSettingsDescriptor()
-                .NumberOfShards(indexBuildSettings.CommonSettings.NumberOfShards)
+                .NumberOfShards((int)indexBuildSettings.CommonSettings.NumberOfShards)
                 .Analysis((analysis) => analysis.Analyzers(analyzers => ElasticIndexSettingsExtensions.CreateAnalyzers())
                                                 .CharFilters(charFilters => ElasticIndexSettingsExtensions.CreateCharFilters())
                                                 .TokenFilters(tokenFilters => ElasticIndexSettingsExtensions.CreateTokenFilters(indexBuildSettings)));

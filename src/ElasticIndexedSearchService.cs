@@ -2,7 +2,7 @@ using System.Dynamic;
 using Briraria.Platform.Search.Indexer.Services.Common;
 using Briraria.Platform.Search.Indexer.Services.Components;
 using Briraria.Platform.Search.Indexer.Services.Components.Metadata;
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 using Briraria.Platform.Search.Indexer.Services.Components.MetadataTypeBuilder;
 using Briraria.Platform.Search.Indexer.Services.Components.SearchQueryConverters;
 using Briraria.Platform.Search.Indexer.Services.Extensions;
@@ -276,8 +276,8 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
                 {
                     [AdditionalDataSearchIndexDescriptor] = getIndexDescriptor,
                     [AdditionalDataSearchDescriptor] = getQueryDescriptor,
-                    [AdditionalDataSearchQuery] = getHighlightQuery,
-                    [AdditionalDataSearchHighlightQuery] = getQuery,
+                    [AdditionalDataSearchQuery] = getQuery,
+                    [AdditionalDataSearchHighlightQuery] = getHighlightQuery,
                     [AdditionalDataSearchFields] = searchConditionFields,
                     [AdditionalDataAllFields] = allFields,
                     [AdditionalDataSearchIdFields] = idFields,
@@ -554,7 +554,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
             searchDescriptor
                 .Size(batchHitsAmount)
                 .Highlight(hd => hd
-                    .Fields(fields.Select(f => (HighlightFieldDescriptor<object> hfd) => hfd.Field(f)).ToArray())
+                    .Fields(fields.Select(f => (Func<HighlightFieldDescriptor<object>, IHighlightField>)(hfd => hfd.Field(f))).ToArray())
                     .PreTags(usePrePostTags ? "<highlight>" : "")
                     .PostTags(usePrePostTags ? "</highlight>" : "")
                     .Encoder(HighlighterEncoder.Html)

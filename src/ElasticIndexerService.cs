@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Briraria.Platform.Search.Indexer.Services.Common;
-using Briraria.Platform.Search.Indexer.Services.Components.Crawler;
 using Briraria.Platform.Search.Indexer.Services.Components.Indexer;
 using Briraria.Platform.Search.Indexer.Services.Components.Metadata;
 using Briraria.Platform.Search.Indexer.Services.Components.MetadataTypeBuilder;

@@ -52,13 +52,14 @@ public class ElasticIndexerSettingsService : IElasticIndexerSettingsService
             ? appSettings.Password
             : await _secretStore.GetValueAsync(appSettings.PasswordSecret, cancellationToken);
 
-        // Fields not copied here, including the common index config, are null in the returned
-        // object.
+        // Fields not copied here are null in the returned object.
         return new ElasticCfg
         {
             ServerURL = appSettings.ServerURL,
             Login = appSettings.Login,
             Password = password,
+            HighlightsFragmentMaxSize = appSettings.HighlightsFragmentMaxSize,
+            CommonIndexCfg = appSettings.CommonIndexCfg,
             IndexingQueryTimeout = appSettings.IndexingQueryTimeout == 0 ? 60 : appSettings.IndexingQueryTimeout,
             SearchQueryTimeout = appSettings.SearchQueryTimeout == 0 ? 60 : appSettings.SearchQueryTimeout
         };

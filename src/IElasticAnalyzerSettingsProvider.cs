@@ -1,6 +1,5 @@
 using Briraria.Platform.AppSettings;
 using Briraria.Platform.Settings.Search.Indexer;
-using Briraria.Platform.Storage;
 
 namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic;
 

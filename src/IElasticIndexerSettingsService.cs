@@ -1,7 +1,6 @@
 using Briraria.Platform.AppSettings;
 using Briraria.Platform.Settings.Search.Indexer;
 using Briraria.Platform.Storage.Exceptions;
-using Briraria.Platform.Storage.ObjectStorage;
 using Nest;
 using Elasticsearch.Net;
 using System.Net.Http.Headers;

@@ -4,7 +4,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 using Briraria.Platform.Search.Indexer.Services.Extensions;
 using Briraria.Platform.Settings.Search.Indexer;
 using Nest;
@@ -64,7 +64,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
         /// Lowers only the first character, so "FirstName" becomes "firstName"; isBaseElasticField
         /// is not used.
         /// </summary>
-        public static string GetFieldName(string fieldName, bool isBaseElasticField = false)
+        public static string GetFieldName(this string fieldName, bool isBaseElasticField = false)
         {
             if (string.IsNullOrEmpty(fieldName))
             {

@@ -1,6 +1,5 @@
 using Briraria.Platform.AppSettings;
-using Briraria.Platform.Common.Extensions;
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 using Briraria.Platform.Search.Indexer.Services.Components.SearchQueryConverters;
 using Briraria.Platform.Settings.Search.Indexer;
 using System;
@@ -70,7 +69,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic.SearchQueryC
                 name = property.GetName;
             }
 
-            return name.ToFirstLetterLowerCase();
+            return name.GetFieldName();
         }
 
         private async Task InitAsync(CancellationToken cancellationToken)

@@ -1,7 +1,6 @@
 using System.Linq;
 using Briraria.Platform.AppSettings;
-using Briraria.Platform.Common.Extensions;
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 using Briraria.Platform.Settings.Search.Indexer;
 
 namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic.SearchQueryConverters;
@@ -93,6 +92,6 @@ public class ClassifSearchQueryConverter(IAppSettingsService appSettingsService)
             property.GetName + ".attachment.content" :
             property.GetName;
 
-        return propertyName.ToFirstLetterLowerCase();
+        return propertyName.GetFieldName();
     }
 }

@@ -1,7 +1,7 @@
 using System.Text;
 using System.Text.RegularExpressions;
 using Briraria.Platform.AppSettings;
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 using Briraria.Platform.Search.Indexer.Services.Components.SearchQueryConverters;
 
 namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic.SearchQueryConverters;

@@ -1,7 +1,6 @@
 using System.Linq;
 using Briraria.Platform.AppSettings;
-using Briraria.Platform.Common.Extensions;
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 using Briraria.Platform.Settings.Search.Indexer;
 
 namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic.SearchQueryConverters;
@@ -79,6 +78,6 @@ public class TextSearchQueryConverter(IAppSettingsService appSettingsService) : 
             property.GetName + ".attachment.content" :
             property.GetName;
 
-        return propertyName.ToFirstLetterLowerCase();
+        return propertyName.GetFieldName();
     }
 }
