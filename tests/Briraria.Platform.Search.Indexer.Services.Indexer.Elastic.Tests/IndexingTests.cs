@@ -13,9 +13,12 @@ public class IndexingTests
 {
     private static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
-    private static async Task<string[]> IdsAsync(StubHost stub, string index, string query = "*:*") =>
-        (await stub.Client.SearchAsync<object>(s => s.Index(index).Query(q => q.QueryString(qs => qs.Query(query)))))
-        .Hits.Select(h => h.Id).Order().ToArray();
+    private static async Task<string[]> IdsAsync(StubHost stub, string index, string query = "*:*")
+    {
+        var response = await stub.Client.SearchAsync<object>(s => s.Index(index).Query(q => q.QueryString(qs => qs.Query(query))));
+        Assert.True(response.IsValid, response.DebugInformation);
+        return response.Hits.Select(h => h.Id).Order().ToArray();
+    }
 
     [Fact]
     public async Task AddIndexAsyncCreatesTheIndexWithItsSettingsMappingAndPipeline()
@@ -92,10 +95,12 @@ public class IndexingTests
         using var services = stub.Services<ReportContext>(ReportIndex.Metadata);
         var reports = new ReportIndex(services);
         await reports.Indexer.AddIndexAsync("Report", reports.ModelType, reports.FieldGroups, reports.Entity);
+        var pipelineName = $"type_{reports.ModelType.Name.ToLower()}_$body";
+        Assert.True((await stub.Client.Ingest.GetPipelineAsync(p => p.Id(pipelineName))).IsValid);
 
         Assert.True(await reports.Indexer.DeleteIndexAsync("Report", reports.ModelType));
         Assert.False(await reports.Indexer.HasIndexAsync("Report"));
-        Assert.Empty((await stub.Client.Ingest.GetPipelineAsync()).Pipelines);
+        Assert.Equal(404, (await stub.Client.Ingest.GetPipelineAsync(p => p.Id(pipelineName))).ApiCall.HttpStatusCode);
         Assert.False(await reports.Indexer.DeleteIndexAsync("Report", reports.ModelType));
     }
 
@@ -117,6 +122,30 @@ public class IndexingTests
     }
 
     [Fact]
+    public async Task PushReadsCompositeKeysAndNestedEntities()
+    {
+        await using var stub = await StubHost.StartAsync();
+        using var services = stub.Services<LineContext>(LineContext.Metadata);
+        using var scope = services.CreateScope();
+        var context = scope.ServiceProvider.GetRequiredService<LineContext>();
+        context.Lines.AddRange(
+            new Line { OrderId = 7, Number = 1, Text = "Поставка труб", Tags = [new Author { Name = "металл" }] },
+            new Line { OrderId = 8, Number = 2, Text = "Монтаж" },
+            new Line { OrderId = 8, Number = 1, Text = "Прочее", Tags = [new Author { Name = "металл" }] });
+        await context.SaveChangesAsync();
+
+        var ids = new object[]
+        {
+            new Dictionary<string, object> { ["OrderId"] = "7", ["Number"] = 1L },
+            new Dictionary<string, object> { ["OrderId"] = 8, ["Number"] = "2" }
+        };
+        Assert.True(await scope.ServiceProvider.GetRequiredService<IPushObjectToIndexService>().TryPushAsync(typeof(Line), ids, CancellationToken.None));
+        Assert.Equal(["7", "8"], await IdsAsync(stub, "briraria_elastic__line"));
+        Assert.Equal(["7"], await IdsAsync(stub, "briraria_elastic__line", "tags.name:металл"));
+        Assert.Equal(["8"], await IdsAsync(stub, "briraria_elastic__line", "number:2"));
+    }
+
+    [Fact]
     public async Task PushAnswersFalseForAnUnknownTypeAnEntityWithoutMetadataOrWithAFile()
     {
         await using var stub = await StubHost.StartAsync();
@@ -131,17 +160,25 @@ public class IndexingTests
         push = reports.CreateScope().ServiceProvider.GetRequiredService<IPushObjectToIndexService>();
         Assert.True(await push.IsSupportedTypeAsync(typeof(Report)));
         Assert.False(await push.TryPushAsync(typeof(Report), [1], CancellationToken.None));
-        Assert.Empty((await stub.Client.Indices.GetAsync(Indices.All)).Indices);
+        var indices = await stub.Client.Indices.GetAsync(Indices.All);
+        Assert.True(indices.IsValid);
+        Assert.Empty(indices.Indices);
     }
 
     [Fact]
     public async Task SettingsServiceReadsTheSecretAndPingsTheServer()
     {
         await using var stub = await StubHost.StartAsync();
-        var settings = new ElasticIndexerSettingsService(new AppSettingsService(stub.Config(new CommonIndexCfg { NumberOfShards = 2 })), new EnvironmentSecretStore());
+        var stored = new ElasticCfg
+        {
+            ServerURL = stub.Url, Login = "elastic", PasswordSecret = new Secret { Key = "ELASTIC_PASSWORD" },
+            HighlightsFragmentMaxSize = 50, SearchQueryTimeout = 30, CommonIndexCfg = new CommonIndexCfg { NumberOfShards = 2 }
+        };
+        var settings = new ElasticIndexerSettingsService(new AppSettingsService(stored), new EnvironmentSecretStore());
 
         var config = await settings.GetSettingsAsync();
-        Assert.Equal((StubHost.Password, 60L, 60L, 2L), (config.Password, config.IndexingQueryTimeout, config.SearchQueryTimeout, config.CommonIndexCfg.NumberOfShards));
+        Assert.Equal((StubHost.Password, 60L, 30L, 50L, 2L),
+            (config.Password, config.IndexingQueryTimeout, config.SearchQueryTimeout, config.HighlightsFragmentMaxSize, config.CommonIndexCfg.NumberOfShards));
         Assert.True((await (await settings.GetClientAsync()).PingAsync()).IsValid);
         Assert.NotNull(await settings.GetLowLevelClientAsync());
 

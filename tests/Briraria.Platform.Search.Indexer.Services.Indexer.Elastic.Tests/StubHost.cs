@@ -147,3 +147,41 @@ public sealed class ReportIndex
     public Task<IndexerResponse> AddAsync(params Report[] reports) =>
         Indexer.AddToIndexAsync("Report", FieldGroups, reports.Select(ToModel).ToArray(), Entity);
 }
+
+/// <summary>Order lines: a composite key and a collection of nested tags, read through EF Core.</summary>
+public class Line
+{
+    public int OrderId { get; set; }
+
+    public int Number { get; set; }
+
+    public string Text { get; set; }
+
+    public List<Author> Tags { get; set; } = [];
+}
+
+public class LineContext(DbContextOptions<LineContext> options) : DbContext(options)
+{
+    public DbSet<Line> Lines { get; set; }
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder) => modelBuilder.Entity<Line>().HasKey(l => new { l.OrderId, l.Number });
+
+    public static SourceMetadata Metadata => new()
+    {
+        Entities =
+        [
+            new SourceMetadata.Entity
+            {
+                Name = "Line", NameInSource = "Lines", Refresh = true,
+                Properties =
+                [
+                    new() { Name = "OrderId", IsPrimaryKey = true },
+                    new() { Name = "Number", IsPrimaryKey = true },
+                    new() { Name = "Text", SearchMode = SourceMetadata.SearchMode.Morphology },
+                    new() { Name = "Tags", EntityParams = new SourceMetadata.EntityParams { Name = "Tag" } }
+                ]
+            },
+            new SourceMetadata.Entity { Name = "Tag", Properties = [new() { Name = "Name" }] }
+        ]
+    };
+}
