@@ -147,7 +147,7 @@ public sealed class StubSearch : IDisposable
 
     private Query ToQuery(JToken query)
     {
-        if (query == null || query["match_all"] != null)
+        if (query == null)
         {
             return new MatchAllDocsQuery();
         }
@@ -233,14 +233,8 @@ public sealed class StubSearch : IDisposable
 
     private static (string Field, bool Descending) ParseSort(JToken sort)
     {
-        if (sort is not JObject spec)
-        {
-            return ((string)sort, (string)sort == "_score");
-        }
-
-        var property = (JProperty)spec.First!;
-        var order = (string)(property.Value is JObject options ? options["order"] : property.Value);
-        return (property.Name, order == null ? property.Name == "_score" : order == "desc");
+        var property = (JProperty)sort.First!;
+        return (property.Name, (string)property.Value["order"] == "desc");
     }
 
     /// <summary>Numbers by value, the rest as text; a missing value goes last.</summary>
@@ -260,16 +254,10 @@ public sealed class StubSearch : IDisposable
 
     private static JToken FilterSource(JObject source, JToken spec)
     {
-        var includes = spec switch
-        {
-            JObject options => options["includes"]?.Values<string>(),
-            JArray paths => paths.Values<string>(),
-            JValue { Type: JTokenType.String } path => [(string)path],
-            _ => null
-        };
+        var includes = (spec as JObject)?["includes"]?.Values<string>();
         if (includes == null)
         {
-            return spec is JValue { Type: JTokenType.Boolean } enabled && !(bool)enabled ? null : source;
+            return source;
         }
 
         var result = new JObject();

@@ -210,19 +210,19 @@ public static class StubServer
         return await reader.ReadToEndAsync();
     }
 
-    public static IResult Json(JToken body, int status = 200) =>
+    private static IResult Json(JToken body, int status = 200) =>
         Results.Text(body.ToString(Newtonsoft.Json.Formatting.None), "application/json", Encoding.UTF8, status);
 
     private static IResult Acknowledged() => Json(new JObject { ["acknowledged"] = true });
 
-    public static JObject ErrorBody(string type, string reason) => new()
+    private static JObject ErrorBody(string type, string reason) => new()
     {
         ["root_cause"] = new JArray(new JObject { ["type"] = type, ["reason"] = reason }),
         ["type"] = type,
         ["reason"] = reason
     };
 
-    public static IResult Error(int status, string type, string reason) =>
+    private static IResult Error(int status, string type, string reason) =>
         Json(new JObject { ["error"] = ErrorBody(type, reason), ["status"] = status }, status);
 
     private static IResult IndexNotFound(string index) => Error(404, "index_not_found_exception", $"no such index [{index}]");

@@ -52,9 +52,6 @@ public static class ExpressionHelper
                         Expression.Constant(null, field.FieldType),
                         GetInitExpression(metadata, nestedEntity, field.FieldType, value, ignoreBlobs));
                 }
-
-                bindings.Add(Expression.Bind(field, Expression.Convert(value, field.FieldType)));
-                continue;
             }
 
             bindings.Add(Expression.Bind(field, value.Type == field.FieldType ? value : Expression.Convert(value, field.FieldType)));
