@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using Briraria.Platform.Search.Indexer.Services.Components;
 using Briraria.Platform.Storage.FullText;
 using Briraria.Platform.Storage.Ordering;
@@ -139,6 +140,28 @@ public class SearchTests
         empty.FullTextData.ProvedHits.Add(new FullTextResultHit { PrimaryKeyValue = 3 });
         await indexed.Search.FillHighlightsAsync(empty, Args());
         Assert.Equal("Ремонт окон своими руками", Decoded(empty.FullTextData.ProvedHits[0], "title"));
+    }
+
+    [Fact]
+    public async Task SearchFindsAFileByItsTextWithHighlights()
+    {
+        await using var stub = await StubHost.StartAsync();
+        using var services = stub.Services<ReportContext>(ReportIndex.Metadata);
+        await new ReportIndex(services).AddAsync(
+            ReportIndex.Create(1, "Акт", Convert.ToBase64String(Encoding.UTF8.GetBytes("Договор поставки оборудования"))),
+            ReportIndex.Create(2, "Счёт", Convert.ToBase64String(Encoding.UTF8.GetBytes("Счёт за услуги"))));
+        var search = services.GetRequiredService<IIndexedSearchService>();
+        var filter = new FullTextFilter
+        {
+            EntityType = typeof(Report), PropertyName = "Scan", Value = "оборудование",
+            Options = new FullTextFilterOptions { Converter = "Text" }
+        };
+
+        await search.InitFilterAsync(filter);
+        await search.SearchAsync(filter, new IndexerSearchArgs { Size = 5, IncludeHighlight = true });
+
+        Assert.Equal([1], Keys(filter));
+        Assert.Equal("Договор поставки <highlight>оборудования</highlight>", Decoded(filter.FullTextData.BatchHits[0], "scan.attachment.content"));
     }
 
     [Fact]
