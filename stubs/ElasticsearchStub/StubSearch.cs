@@ -102,6 +102,8 @@ public sealed class StubSearch : IDisposable
             .Where(hit => body["search_after"] is not JArray after || comparer.Compare(hit.Keys, after.ToArray()) > 0)
             .Take((int?)body["size"] ?? 10);
 
+        var highlight = body["highlight"] as JObject;
+        var highlightQuery = highlight?["highlight_query"] is { } given ? search.ToQuery(given) : query;
         var hits = new JArray();
         foreach (var (hit, keys) in page)
         {
@@ -118,7 +120,7 @@ public sealed class StubSearch : IDisposable
                 json["sort"] = new JArray(keys);
             }
 
-            if (body["highlight"] is JObject highlight && search.Highlight(index.Docs[hit.Id], highlight, query) is { HasValues: true } fragments)
+            if (highlight != null && search.Highlight(index.Docs[hit.Id], highlight, highlightQuery) is { HasValues: true } fragments)
             {
                 json["highlight"] = fragments;
             }
@@ -179,9 +181,8 @@ public sealed class StubSearch : IDisposable
         throw new ParseException("unsupported query " + query.ToString(Newtonsoft.Json.Formatting.None));
     }
 
-    private JObject Highlight(JObject source, JObject highlight, Query query)
+    private JObject Highlight(JObject source, JObject highlight, Query highlightQuery)
     {
-        var highlightQuery = highlight["highlight_query"] is { } given ? ToQuery(given) : query;
         var formatter = new SimpleHTMLFormatter((string)highlight["pre_tags"]?.First ?? "<em>", (string)highlight["post_tags"]?.First ?? "</em>");
         IEncoder encoder = (string)highlight["encoder"] == "html" ? new SimpleHTMLEncoder() : new DefaultEncoder();
         var fragmentSize = (int?)highlight["fragment_size"] ?? 100;
