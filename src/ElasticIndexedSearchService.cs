@@ -80,7 +80,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
         /// </summary>
         private async Task SetupElasticAsync(CancellationToken cancellationToken = default)
         {
-            if (_indexerSettings !=  null)
+            if (_elasticClient != null)
             {
                 return;
             }
@@ -139,6 +139,13 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
         /// </summary>
         private static string GetIngestedFieldName(string fieldName) => 
             $"{fieldName[..1].ToLower()}{fieldName[1..]}.attachment.content";
+
+        /// <summary>
+        /// The indexer takes a document's id from the first key field, so a composite key, kept as
+        /// an ExpandoObject in the same field order, is found by its first value.
+        /// </summary>
+        private static string GetDocumentId(object primaryKey) =>
+            (primaryKey is IDictionary<string, object> key ? key.Values.First() : primaryKey).ToString();
 
 
         public async Task InitFilterAsync(FullTextFilter filterItem, CancellationToken cancellationToken = default)
@@ -512,7 +519,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
                     .Pretty(false)
                     .Query(qcd => qcd.Ids(ids =>
                         ids.Values(filterItem.FullTextData
-                            .ProvedHits.Select(ph => ph.PrimaryKeyValue.ToString()).ToArray())));
+                            .ProvedHits.Select(ph => GetDocumentId(ph.PrimaryKeyValue)).ToArray())));
 
                 return GetHighlights(sd, getHighlightQuery, highlightFields,
                     _indexerSettings!.HighlightsFragmentMaxSize ??
@@ -533,11 +540,10 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
 
             foreach (FullTextResultHit fullTextResultHit in filterItem.FullTextData.ProvedHits)
             {
-                // Hits are matched by document id against the key's string form, so this relies on
-                // the index document id being the single key's ToString(); unmatched hits get an
-                // empty highlight map.
+                // Hits are matched by document id, the string form of the first key field as the
+                // indexer writes it; unmatched hits get an empty highlight map.
                 var hit = response.Hits
-                    .SingleOrDefault(hit => hit.Id == fullTextResultHit.PrimaryKeyValue.ToString());
+                    .SingleOrDefault(hit => hit.Id == GetDocumentId(fullTextResultHit.PrimaryKeyValue));
 
                 fullTextResultHit.Highlights = hit?.Highlight ??
                                                new Dictionary<string, IReadOnlyCollection<string>>();

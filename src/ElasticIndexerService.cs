@@ -219,14 +219,14 @@ public class ElasticIndexerService : IIndexerService
         LogResponse(response);
 
         // A request-level error marks every object as failed. The primary key is read as a public
-        // field, and this path requires one to exist.
+        // field; without one the items carry a null id.
         if (response.ServerError != null)
         {
             string responseError = $"status code: {response.ServerError.Status}; reason: {response.ServerError.Error.Reason}.";
             _logger.LogError($"Ошибка при добавлении объекта в индекс. {{error}}", responseError);
-            var entityPrimaryKeyName = entity.Properties.First(x => x.IsPrimaryKey).Name;
+            var entityPrimaryKeyName = entity.Properties.FirstOrDefault(x => x.IsPrimaryKey)?.Name;
             return new IndexerResponse(objects.Select(obj =>
-                new IndexerResponseItem(obj.GetType().GetField(entityPrimaryKeyName).GetValue(obj).ToString(), responseError))
+                new IndexerResponseItem(GetObjectStringId(obj, entityPrimaryKeyName), responseError))
             );
         }
 

@@ -85,13 +85,14 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
                         using var currentNodeSecurityRequest = new HttpRequestMessage(HttpMethod.Get, serverUrl + ElasticCurrentNodeSecurityEnabled);
                         currentNodeSecurityRequest.Headers.Authorization = new AuthenticationHeaderValue("Basic", credentials);
                         var currentNodeSecurityResult = await httpClient.SendAsync(currentNodeSecurityRequest);
-                        var response = JObject.Parse(await currentNodeSecurityResult.Content.ReadAsStringAsync());
-                        var nodes = (JObject)response["nodes"];
-                        var firstNode = nodes.Properties().First();
-                        // Each cast assumes the filtered response carries the full
-                        // nodes.*.settings.xpack.security.enabled path; a missing key or empty
-                        // nodes object throws here instead of reaching the generic failure.
-                        var securityEnabled = (bool)((JObject)((JObject)((JObject)firstNode.Value["settings"])["xpack"])["security"])["enabled"];
+                        var response = currentNodeSecurityResult.IsSuccessStatusCode
+                            ? JObject.Parse(await currentNodeSecurityResult.Content.ReadAsStringAsync())
+                            : new JObject();
+                        var nodes = response["nodes"] as JObject;
+                        var firstNode = nodes?.Properties().FirstOrDefault();
+                        // A response without the nodes.*.settings.xpack.security.enabled path
+                        // counts as security enabled.
+                        var securityEnabled = (bool?)firstNode?.Value.SelectToken("settings.xpack.security.enabled") ?? true;
                         // When security is enabled or the settings call fails, the code logs the
                         // generic reason and then throws below.
                         if (currentNodeSecurityResult.IsSuccessStatusCode && !securityEnabled)

@@ -1,8 +1,10 @@
+using System.Net;
 using System.Text;
 using Briraria.Platform.AppSettings.Abstractions;
 using Briraria.Platform.Search.Indexer.Services.Components;
 using Briraria.Platform.Search.Indexer.Services.Components.Metadata;
 using Briraria.Platform.Settings.Search.Indexer;
+using Briraria.Platform.Storage.FullText;
 using Example;
 using Microsoft.Extensions.DependencyInjection;
 using Nest;
@@ -143,6 +145,15 @@ public class IndexingTests
         Assert.Equal(["7", "8"], await IdsAsync(stub, "briraria_elastic__line"));
         Assert.Equal(["7"], await IdsAsync(stub, "briraria_elastic__line", "tags.name:металл"));
         Assert.Equal(["8"], await IdsAsync(stub, "briraria_elastic__line", "number:2"));
+
+        // A hit's composite key is found again by the id it was indexed under, so its highlights are filled.
+        var search = scope.ServiceProvider.GetRequiredService<IIndexedSearchService>();
+        var filter = new FullTextFilter { EntityType = typeof(Line), PropertyName = "Text", Value = "трубы" };
+        await search.InitFilterAsync(filter);
+        await search.SearchAsync(filter, new IndexerSearchArgs { Size = 5 });
+        filter.FullTextData.ProvedHits.Add(Assert.Single(filter.FullTextData.BatchHits));
+        await search.FillHighlightsAsync(filter, new IndexerSearchArgs());
+        Assert.Equal("Поставка <highlight>труб</highlight>", WebUtility.HtmlDecode(Assert.Single(filter.FullTextData.ProvedHits[0].Highlights["text"])));
     }
 
     [Fact]

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text;
+using Briraria.Platform.AppSettings.Abstractions;
 using Briraria.Platform.Search.Indexer.Services.Components;
+using Briraria.Platform.Settings.Search.Indexer;
 using Briraria.Platform.Storage.FullText;
 using Briraria.Platform.Storage.Ordering;
 using Example;
@@ -188,5 +190,18 @@ public class SearchTests
 
         var error = await Assert.ThrowsAsync<IndexedSearchException>(() => indexed.FindAsync("Title", "кошка", new IndexerSearchArgs { Size = 1, SortFields = [("Author", SortDirection.Asc)] }));
         Assert.EndsWith("Author", error.Message);
+
+        // A first call that the server refused leaves nothing half set up: the next one connects and searches.
+        var secret = "ELASTIC_PASSWORD_" + Guid.NewGuid().ToString("N");
+        Environment.SetEnvironmentVariable(secret, "wrong-password");
+        var config = new ElasticCfg { ServerURL = indexed.Stub.Url, Login = "elastic", PasswordSecret = new Secret { Key = secret } };
+        using var services = ExampleHost.BuildServices<SampleContext>(config, SampleContext.Metadata, secret);
+        var search = services.CreateScope().ServiceProvider.GetRequiredService<IIndexedSearchService>();
+        var filter = new FullTextFilter { EntityType = typeof(Document), PropertyName = "Title", Value = "кошки" };
+        await Assert.ThrowsAsync<ElasticIndexerException>(() => search.InitFilterAsync(filter));
+        Environment.SetEnvironmentVariable(secret, StubHost.Password);
+        await search.InitFilterAsync(filter);
+        await search.SearchAsync(filter, Args());
+        Assert.Equal([1, 2], Keys(filter));
     }
 }
