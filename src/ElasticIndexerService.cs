@@ -224,9 +224,8 @@ public class ElasticIndexerService : IIndexerService
         {
             string responseError = $"status code: {response.ServerError.Status}; reason: {response.ServerError.Error.Reason}.";
             _logger.LogError($"Ошибка при добавлении объекта в индекс. {{error}}", responseError);
-            var entityPrimaryKeyName = entity.Properties.FirstOrDefault(x => x.IsPrimaryKey)?.Name;
             return new IndexerResponse(objects.Select(obj =>
-                new IndexerResponseItem(GetObjectStringId(obj, entityPrimaryKeyName), responseError))
+                new IndexerResponseItem(GetObjectStringId(obj, idPropertyName), responseError))
             );
         }
 
@@ -290,7 +289,7 @@ public class ElasticIndexerService : IIndexerService
 
     private async Task<bool> HasIndexWithCorrectNameAsync(string indexName, CancellationToken cancellationToken = default)
     {
-        var indices = await GetIndiciesAsync(cancellationToken);
+        var indices = await GetIndicesAsync(cancellationToken);
         return indices.ContainsKey(indexName);
     }
 
@@ -303,7 +302,7 @@ public class ElasticIndexerService : IIndexerService
 
     #region Private
 
-    private async Task<IReadOnlyDictionary<IndexName, IndexState>> GetIndiciesAsync(CancellationToken cancellationToken = default)
+    private async Task<IReadOnlyDictionary<IndexName, IndexState>> GetIndicesAsync(CancellationToken cancellationToken = default)
     {
         // Lists every index on the cluster on each call, and then checks the name by dictionary
         // lookup.
