@@ -54,7 +54,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
             AnalyzersDescriptor analyzers = new AnalyzersDescriptor();
             analyzers
                 .CreateBrirariaTextAnalyzer()
-                .CreateBrirariaBrirariaTextAnalyzerNoMorphology()
+                .CreateBrirariaTextAnalyzerNoMorphology()
                 .CreateBrirariaClassifAnalyzer();            
 
             return analyzers;
@@ -87,12 +87,12 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
         }
 
         /// <summary>
-        /// Формирует анализатор BrirariaBrirariaTextAnalyzerNoMorphology
+        /// Формирует анализатор BrirariaTextAnalyzerNoMorphology
         /// - стандартный токенайзер
         /// - стандартый лоуеркейс фильтер
         /// - m_word_delimiter_graph_filter
         /// </summary>
-        public static AnalyzersDescriptor CreateBrirariaBrirariaTextAnalyzerNoMorphology(this AnalyzersDescriptor descriptor)
+        public static AnalyzersDescriptor CreateBrirariaTextAnalyzerNoMorphology(this AnalyzersDescriptor descriptor)
         {
             return descriptor
                 .Custom("BrirariaTextAnalyzerNoMorphology", c => c.Tokenizer("standard")
@@ -223,13 +223,13 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
         }
 
         #region Токен фильтры для эос-классиф
-        public static TokenFiltersDescriptor CreateclassifEdgeNgramFilter(this TokenFiltersDescriptor descriptor)
+        public static TokenFiltersDescriptor CreateClassifEdgeNgramFilter(this TokenFiltersDescriptor descriptor)
         {
             return descriptor
                 .EdgeNGram("classif_edge_ngram_filter", (f) => f.MinGram(1).MaxGram(50));
         }
 
-        public static TokenFiltersDescriptor CreateclassifNgramFilter(this TokenFiltersDescriptor descriptor)
+        public static TokenFiltersDescriptor CreateClassifNgramFilter(this TokenFiltersDescriptor descriptor)
         {
             // For "london" this gives "lond", "ondo", "ndon", "londo" and "ondon". MaxGram minus
             // MinGram is 1, which is within Elasticsearch's default index.max_ngram_diff of 1. A
@@ -242,7 +242,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
         /// Only terms that contain a dot, such as initials joined by
         /// initials_pattern_replace_filter, get edge n-grams.
         /// </summary>
-        public static TokenFiltersDescriptor CreatecInitialsEdgeNgramConditionFilter(this TokenFiltersDescriptor descriptor)
+        public static TokenFiltersDescriptor CreateInitialsEdgeNgramConditionFilter(this TokenFiltersDescriptor descriptor)
         {
             return descriptor
                 .Condition("initials_edge_ngram_condition_filter",
@@ -255,7 +255,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
         /// The n-gram filter runs only on terms longer than 4 characters. Shorter terms pass
         /// through whole rather than producing no grams at all.
         /// </summary>
-        public static TokenFiltersDescriptor CreatecNgramConditionFilter(this TokenFiltersDescriptor descriptor)
+        public static TokenFiltersDescriptor CreateNgramConditionFilter(this TokenFiltersDescriptor descriptor)
         {
             return descriptor
                 .Condition("ngram_condition_filter",
