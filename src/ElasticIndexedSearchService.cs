@@ -23,7 +23,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
     {
         #region Fields
 
-        private Settings.Search.Indexer.ElasticCfg? _indexerSettings;
+        private ElasticCfg? _indexerSettings;
 
         private readonly ISourceMetadataService _metadataService;
         private readonly IDataConnectorService _dataConnectorService;
@@ -46,7 +46,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
 
         private const string AdditionalDataSearchIdFields = "AdditionalDataSearchIdFields";
 
-        private const string AdditionalDataSearchhighlightFields = "AdditionalDataSearchhighlightFields";
+        private const string AdditionalDataSearchHighlightFields = "AdditionalDataSearchHighlightFields";
         private const string AdditionalDataSearchDescriptor = "AdditionalDataSearchDescriptor";
         private const string AdditionalDataSearchIndexDescriptor = "AdditionalDataSearchIndexDescriptor";
         private const string AdditionalDataConvertedQuery = "AdditionalDataConvertedQuery";
@@ -288,7 +288,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
                     [AdditionalDataSearchFields] = searchConditionFields,
                     [AdditionalDataAllFields] = allFields,
                     [AdditionalDataSearchIdFields] = idFields,
-                    [AdditionalDataSearchhighlightFields] = highlightFields,
+                    [AdditionalDataSearchHighlightFields] = highlightFields,
                     [AdditionalDataConvertedQuery] = query
                 }
             };
@@ -347,7 +347,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
             List<string> highlightFields = [];
             if (searchArgs.IncludeHighlight)
             {
-                highlightFields = filterItem.FullTextData.AdditionalData[AdditionalDataSearchhighlightFields] as List<string>
+                highlightFields = filterItem.FullTextData.AdditionalData[AdditionalDataSearchHighlightFields] as List<string>
                                   ?? throw new IndexedSearchException(IsNullExceptionText +
                                                                       AdditionalDataSearchHighlightQuery);
             }
@@ -404,7 +404,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
                 {
                     sd = GetHighlights(sd, getHighlightQuery, highlightFields.ToArray(),
                         _indexerSettings!.HighlightsFragmentMaxSize ??
-                        Settings.Search.Indexer.ElasticCfg.DefaultHighlightsFragmentMaxSize,
+                        ElasticCfg.DefaultHighlightsFragmentMaxSize,
                         searchArgs.Size, true);
                 }
 
@@ -490,9 +490,9 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
                 filterItem.FullTextData.AdditionalData[AdditionalDataSearchIndexDescriptor] as 
                     Func<SearchDescriptor<object>, SearchDescriptor<object>> ??
                 throw new IndexedSearchException(IsNullExceptionText + AdditionalDataSearchIndexDescriptor);
-            List<string> highlightFields = filterItem.FullTextData.AdditionalData[AdditionalDataSearchhighlightFields] as List<string> ??
+            List<string> highlightFields = filterItem.FullTextData.AdditionalData[AdditionalDataSearchHighlightFields] as List<string> ??
                                            throw new IndexedSearchException(IsNullExceptionText +
-                                                                            AdditionalDataSearchhighlightFields);
+                                                                            AdditionalDataSearchHighlightFields);
             Func<QueryContainerDescriptor<object>, QueryContainer> getHighlightQuery;
             var usePrePostTags = true;
             // With no search text, "**" matches every value in the highlight fields so fragments
@@ -523,7 +523,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
 
                 return GetHighlights(sd, getHighlightQuery, highlightFields,
                     _indexerSettings!.HighlightsFragmentMaxSize ??
-                    Settings.Search.Indexer.ElasticCfg.DefaultHighlightsFragmentMaxSize,
+                    ElasticCfg.DefaultHighlightsFragmentMaxSize,
                     filterItem.FullTextData.ProvedHits.Count,
                     usePrePostTags);
             }, cancellationToken);
