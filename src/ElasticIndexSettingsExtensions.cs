@@ -75,7 +75,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
             // only surface forms are checked against the stop lists. Hunspell requires the ru_RU
             // and en_US dictionaries to be installed on every Elasticsearch node.
             return descriptor
-                .Custom("BrirariaTextAnalyzer", c => c.Tokenizer("standard")
+                .Custom(ElasticAnalyzerDataContainer.BrirariaTextAnalyzer, c => c.Tokenizer("standard")
                 .Filters(                    
                     "lowercase",
                     "m_word_delimiter_graph",
@@ -95,7 +95,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
         public static AnalyzersDescriptor CreateBrirariaTextAnalyzerNoMorphology(this AnalyzersDescriptor descriptor)
         {
             return descriptor
-                .Custom("BrirariaTextAnalyzerNoMorphology", c => c.Tokenizer("standard")
+                .Custom(ElasticAnalyzerDataContainer.BrirariaTextAnalyzerNoMorphology, c => c.Tokenizer("standard")
                 .Filters(
                     "lowercase",
                     "m_word_delimiter_graph")
@@ -111,7 +111,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
         public static AnalyzersDescriptor CreateBrirariaClassifAnalyzer(this AnalyzersDescriptor descriptor)
         {
             return descriptor
-                .Custom("BrirariaClassifAnalyzer", c => c.Tokenizer("standard")
+                .Custom(ElasticAnalyzerDataContainer.BrirariaClassifAnalyzer, c => c.Tokenizer("standard")
                 .Filters(                   
                     "lowercase",
                     "m_word_delimiter_graph_classif")
@@ -126,7 +126,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
         public static AnalyzersDescriptor CreateBrirariaClassifIndexAnalyzer(this AnalyzersDescriptor descriptor)
         {
             return descriptor
-                .Custom("BrirariaClassifIndexAnalyzer", c => c.Tokenizer("keyword")
+                .Custom(ElasticAnalyzerDataContainer.BrirariaClassifIndexAnalyzer, c => c.Tokenizer("keyword")
                 .Filters(
                     "lowercase",
                     "m_word_delimiter_graph_initial",
@@ -140,7 +140,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
         public static AnalyzersDescriptor CreateBrirariaClassifQueryAnalyzer(this AnalyzersDescriptor descriptor)
         {
             return descriptor
-                .Custom("BrirariaClassifQueryAnalyzer", c => c.Tokenizer("keyword")
+                .Custom(ElasticAnalyzerDataContainer.BrirariaClassifQueryAnalyzer, c => c.Tokenizer("keyword")
                 .Filters(
                     "lowercase",
                     "m_word_delimiter_graph_initial",

@@ -357,17 +357,17 @@ public class ElasticIndexerService : IIndexerService
                         new ForeachProcessor
                         {
                             Field = fieldName,
-                            Processor = FileInfoAttachmentProcessor("_ingest._value")
+                            Processor = FileInfoAttachmentProcessor(ElasticAnalyzerDataContainer.IngestValue)
                         },
                         new ForeachProcessor
                         {
                             Field = fieldName,
-                            Processor = FileInfoRemoveProcessor("_ingest._value")
+                            Processor = FileInfoRemoveProcessor(ElasticAnalyzerDataContainer.IngestValue)
                         },
                         new ForeachProcessor
                         {
                             Field = fieldName,
-                            Processor = NoMorphologySetProcessor("_ingest._value.attachment.content")
+                            Processor = NoMorphologySetProcessor($"{ElasticAnalyzerDataContainer.IngestValue}.attachment.content")
                         }
                     });
                 }

@@ -24,7 +24,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
             // once every nested field has been visited; each name appears once.
             foreach (var group in availableGroups)
             {
-                typeMapping.Properties(p => p.Text(t => t.Name(group).Analyzer("BrirariaClassifAnalyzer")));
+                typeMapping.Properties(p => p.Text(t => t.Name(group).Analyzer(ElasticAnalyzerDataContainer.BrirariaClassifAnalyzer)));
             }
 
             return typeMapping;
@@ -160,8 +160,8 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
                 .Properties(p => p.Object<object>(attachment => attachment
                 .Name("attachment")
                 .Properties(properties => properties.
-                    Text(t => t.Name("content").TermVector(Nest.TermVectorOption.WithPositionsOffsets).Analyzer("BrirariaTextAnalyzer")).
-                    Text(t => t.Name("content__no_morphology").TermVector(Nest.TermVectorOption.WithPositionsOffsets).Analyzer("BrirariaTextAnalyzerNoMorphology")).
+                    Text(t => t.Name("content").TermVector(Nest.TermVectorOption.WithPositionsOffsets).Analyzer(ElasticAnalyzerDataContainer.BrirariaTextAnalyzer)).
+                    Text(t => t.Name("content__no_morphology").TermVector(Nest.TermVectorOption.WithPositionsOffsets).Analyzer(ElasticAnalyzerDataContainer.BrirariaTextAnalyzerNoMorphology)).
                     Number(n => n.Name("content_length").Type(Nest.NumberType.Long)).
                     Text(t => t.Name("content_type").Fields(f => f.Keyword(k => k.Name("keyword").IgnoreAbove(256)))))).
                 Text(t => t.Name("language").Fields(f => f.Keyword(k => k.Name("keyword").IgnoreAbove(256)))).
@@ -214,7 +214,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
             {
                 var descriptorMorphology = new TextPropertyDescriptor<object>().Name(propertyName);
                 descriptorMorphology.TermVector(Nest.TermVectorOption.WithPositionsOffsets)
-                            .Analyzer("BrirariaTextAnalyzer");
+                            .Analyzer(ElasticAnalyzerDataContainer.BrirariaTextAnalyzer);
                 propertiesDescriptor.Text(b => descriptorMorphology);
                 // Only the morphology field's path is recorded; the no-morphology sibling is found
                 // from the name suffix.
@@ -222,7 +222,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
 
                 var descriptorNoMorphology = new TextPropertyDescriptor<object>().Name(propertyName + "__no_morphology");
                 descriptorNoMorphology.TermVector(Nest.TermVectorOption.WithPositionsOffsets)
-                            .Analyzer("BrirariaTextAnalyzerNoMorphology");
+                            .Analyzer(ElasticAnalyzerDataContainer.BrirariaTextAnalyzerNoMorphology);
                 propertiesDescriptor.Text(b => descriptorNoMorphology);
             }
             else
@@ -235,7 +235,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic
                 // Non-searchable text keeps fielddata so it can be sorted and aggregated, and uses
                 // the same analyzer as the group fields it copies into.
                 descriptor.Fielddata()
-                          .Analyzer("BrirariaClassifAnalyzer");
+                          .Analyzer(ElasticAnalyzerDataContainer.BrirariaClassifAnalyzer);
 
                 propertiesDescriptor.Text(b => descriptor);
             }
