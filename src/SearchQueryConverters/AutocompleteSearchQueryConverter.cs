@@ -50,10 +50,9 @@ namespace Briraria.Platform.Search.Indexer.Services.Indexer.Elastic.SearchQueryC
             var replaced = TryReplaceSymbols(word, out var replacedWord);
             // Words with special characters are escaped and matched exactly; other words, unless
             // alphanumeric or numeric by that helper, get a trailing '*' for prefix matching.
-            var result = (replaced || word.IsAlphaNumericOrNumeric())
+            return (replaced || word.IsAlphaNumericOrNumeric())
                 ? propertyName + ":" + replacedWord
                 : propertyName + ":" + word + "*";
-            return result;
         }
 
         private static string GetPropertyName(Property property)
